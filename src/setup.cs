@@ -11,7 +11,7 @@ namespace NeonFuryOfflineSetup {
     sealed class SetupForm : Form {
         const string ResourceName = "NeonFuryFPGA.Payload";
         const string GameFileName = "NeonFuryFPGA.exe";
-        const string ExpectedSha256 = "734BB6770A314064F1089710DA4143DE7EC4D0B60A01AD4AED72B17776AE4322";
+        const string ExpectedSha256 = "774FA7C3366A6630AFCB7B30DEA723BE946A2BBBEFFEEBC239997F0A710AD24E";
         readonly ProgressBar progress = new ProgressBar();
         readonly Label status = new Label();
         bool installationStarted;
